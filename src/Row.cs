@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace VelveVan
+{
+    public class Row
+    {
+        public List<Element> elements { get; set; }
+    }
+}
