@@ -52,7 +52,7 @@ namespace VelveVan
         /// The first placeholder is the origin and the second is the destination, each as
         /// "lat,lon". Units are imperial, so the distance text is given in miles.
         /// </summary>
-        private string DistanceMatrixUrl = "https://maps.googleapis.com/maps/api/distancematrix/json?units=imperial&origins={0}&destinations={1}&key=YOUR_GOOGLE_MAPS_API_KEY";
+        private string DistanceMatrixUrl = App.MapsUrl + "maps/api/distancematrix/json?units=imperial&origins={0}&destinations={1}&key=YOUR_GOOGLE_MAPS_API_KEY";
 
         protected override void OnCreate(Bundle savedInstanceState)
         {

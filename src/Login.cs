@@ -28,7 +28,7 @@ using static Android.Gms.Common.Apis.GoogleApiClient;
 
 namespace VelveVan
 {
-    [Activity(Label = "VelveVan - Driver Login", Icon = "@drawable/Icon", Theme = "@style/Theme.Activity", MainLauncher = false)]
+    [Activity(Label = "VelveVan - Driver Login", Icon = "@drawable/Icon", Theme = "@style/Theme.Activity", MainLauncher = true)]
     public class Login : AppCompatActivity, IConnectionCallbacks, IOnConnectionFailedListener, global::Android.Gms.Location.ILocationListener
     {
         // Reference Objects //
