@@ -45,7 +45,7 @@ namespace VelveVan
         public static string NetworkStrength = "";
 
         public event EventHandler<ServiceConnectedEventArgs> LocationServiceConnected;
-        public LocationService LocationService { get; set; }
+        public new LocationService LocationService { get; set; }
 
         public App(IntPtr Handle, JniHandleOwnership Transfer) : base(Handle, Transfer)
         {

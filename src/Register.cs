@@ -30,6 +30,7 @@ namespace VelveVan
 
             MsgBox = new Android.Support.V7.App.AlertDialog.Builder(this);
             MsgBox.SetTitle("Message");
+            MsgBox.SetPositiveButton("OK", (senderAlert, args) => { });
 
             SetContentView(Resource.Layout.Register);
 
@@ -42,13 +43,23 @@ namespace VelveVan
 
         private void BtnRegister_Click(object sender, EventArgs e)
         {
-            string Missing = TxtName.Text.Length <= 0 ? "Please Enter Your Name !"
-                           : TxtNumber.Text.Length <= 0 ? "Please Enter Your Mobile Number !"
-                           : TxtPIN.Text.Length <= 0 ? "Please Enter Pin Code !" : "";
-            if (Missing != "")
+            if (TxtName.Text.Length <= 0)
             {
-                MsgBox.SetMessage(Missing);
-                MsgBox.SetPositiveButton("OK", (senderAlert, args) => { });
+                MsgBox.SetMessage("Please Enter Your Name !");
+                MsgBox.Create().Show();
+                return;
+            }
+
+            if (TxtNumber.Text.Length <= 0)
+            {
+                MsgBox.SetMessage("Please Enter Your Mobile Number !");
+                MsgBox.Create().Show();
+                return;
+            }
+
+            if (TxtPIN.Text.Length <= 0)
+            {
+                MsgBox.SetMessage("Please Enter Pin Code !");
                 MsgBox.Create().Show();
                 return;
             }

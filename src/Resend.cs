@@ -26,6 +26,7 @@ namespace VelveVan
 
             MsgBox = new Android.Support.V7.App.AlertDialog.Builder(this);
             MsgBox.SetTitle("Message");
+            MsgBox.SetPositiveButton("OK", (senderAlert, args) => { });
 
             SetContentView(Resource.Layout.Resend);
 
@@ -39,7 +40,6 @@ namespace VelveVan
             if (TxtNumber.Text.Length <= 0)
             {
                 MsgBox.SetMessage("Please Enter Your Mobile Number !");
-                MsgBox.SetPositiveButton("OK", (senderAlert, args) => { });
                 MsgBox.Create().Show();
                 return;
             }
