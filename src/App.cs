@@ -151,6 +151,33 @@ namespace VelveVan
         }
 
         /// <summary>
+        /// Shows the server's reply to Resend or Register, or Failure with the reason when there is
+        /// none. After a success OK finishes the screen, back to Login.
+        /// </summary>
+        public static void ShowReply(Activity MyActivity, Android.Support.V7.App.AlertDialog.Builder MsgBox, string JsonData, string Failure)
+        {
+            bool Done = false;
+
+            if (JsonData == "")
+            {
+                MsgBox.SetMessage(Failure + " - Can't Connect");
+            }
+            else if (JsonData.IndexOf("JSON Error", StringComparison.Ordinal) >= 0)
+            {
+                MsgBox.SetMessage(Failure + " - " + JsonData);
+            }
+            else
+            {
+                JObject Response = JObject.Parse(JsonData);
+                Done = (string)Response["Head"]["Document"]["DocType"] != "Error";
+                MsgBox.SetMessage((string)Response["Body"]["Message"]);
+            }
+
+            MsgBox.SetPositiveButton("OK", (senderAlert, args) => { if (Done) MyActivity.Finish(); });
+            MsgBox.Create().Show();
+        }
+
+        /// <summary>
         /// Replaces the local Shops, JobsCustomer and Jobs with the server's open jobs. A failed or
         /// refused request leaves the local rows as they are.
         /// </summary>

@@ -4,7 +4,6 @@ using Android.App;
 using Android.OS;
 using Android.Support.V7.App;
 using Android.Widget;
-using Newtonsoft.Json.Linq;
 
 namespace VelveVan
 {
@@ -58,35 +57,9 @@ namespace VelveVan
                 RunOnUiThread(() =>
                 {
                     ProgBar.Dismiss();
-                    ShowReply(JsonData);
+                    App.ShowReply(this, MsgBox, JsonData, "Unable To Send PIN");
                 });
             })).Start();
-        }
-
-        /// <summary>
-        /// Shows the server's message. After a success OK returns to Login.
-        /// </summary>
-        private void ShowReply(string JsonData)
-        {
-            bool Done = false;
-
-            if (JsonData == "")
-            {
-                MsgBox.SetMessage("Unable To Send PIN - Can't Connect");
-            }
-            else if (JsonData.IndexOf("JSON Error", StringComparison.Ordinal) >= 0)
-            {
-                MsgBox.SetMessage("Unable To Send PIN - " + JsonData);
-            }
-            else
-            {
-                JObject Response = JObject.Parse(JsonData);
-                Done = (string)Response["Head"]["Document"]["DocType"] != "Error";
-                MsgBox.SetMessage((string)Response["Body"]["Message"]);
-            }
-
-            MsgBox.SetPositiveButton("OK", (senderAlert, args) => { if (Done) Finish(); });
-            MsgBox.Create().Show();
         }
     }
 }
