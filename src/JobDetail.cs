@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using Mono.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace VelveVan
 {
@@ -232,16 +233,17 @@ namespace VelveVan
             string Response;
             string Miles = "";
 
-            // Coordinates are joined with the current culture's number format. Under a
-            // comma-decimal locale the origin would read like "51,5,-0,1".
-            string Url = string.Format(DistanceMatrixUrl, SLat + "," + SLon, DLat + "," + DLon);
+            // Coordinates are written with the invariant culture, so a comma-decimal locale still
+            // sends "51.5,-0.1".
+            string Url = string.Format(DistanceMatrixUrl, SLat.ToString(CultureInfo.InvariantCulture) + "," + SLon.ToString(CultureInfo.InvariantCulture),
+                                       DLat.ToString(CultureInfo.InvariantCulture) + "," + DLon.ToString(CultureInfo.InvariantCulture));
             Response = await FnHttpRequest(Url);
             // "Exception" is the failure marker returned by FnHttpRequest, so a failed request
-            // leaves the mile text untouched.
+            // leaves the mile text untouched, as does an element without a distance (no route).
             if (Response != "Exception")
             {
                 GoogleDistanceClass arrDistance = JsonConvert.DeserializeObject<GoogleDistanceClass>(Response);
-                if (arrDistance.rows.Count > 0)
+                if (arrDistance.rows.Count > 0 && arrDistance.rows[0].elements[0].distance != null)
                 {
                     // Only the first row and first element are read, since there is exactly one
                     // origin and one destination.
@@ -258,13 +260,13 @@ namespace VelveVan
         }
 
         /// <summary>
-        /// Returns the body text, or the literal "Exception" on any error. The shared webclient
-        /// field is replaced and disposed on every call.
+        /// Returns the body text, or the literal "Exception" on any error. Each call has its own
+        /// webclient, disposed when done.
         /// </summary>
         private async Task<string> FnHttpRequest(string strUri)
         {
             string Output;
-            webclient = new WebClient();
+            WebClient webclient = new WebClient();
             try
             {
                 Output = await webclient.DownloadStringTaskAsync(new System.Uri(strUri));
@@ -311,10 +313,8 @@ namespace VelveVan
                 }
                 else if (strTexts.IndexOf("JSON Error", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
-                    // The +1 skips only the leading "J", so the message keeps "SON Error - ...".
-                    // If the text has "JSON Error" without " - ", IndexOf gives -1 and the whole
-                    // reply is used.
-                    Message = "Unable To Update Job Status - " + strTexts.Substring(strTexts.IndexOf("JSON Error - ", StringComparison.CurrentCultureIgnoreCase) + 1);
+                    // The marker "JSON Error - " is skipped, so the message keeps only the reason.
+                    Message = "Unable To Update Job Status - " + strTexts.Substring(strTexts.IndexOf("JSON Error - ", StringComparison.CurrentCultureIgnoreCase) + "JSON Error - ".Length);
                     return Message;
                 }
 
@@ -365,9 +365,8 @@ namespace VelveVan
             finally
             {
                 if (SQLConn != null && SQLConn.State == ConnectionState.Open) { SQLConn.Close(); }
-                // An empty Message, left when an exception was already shown, also reaches the
-                // else branch. It then shows a second, blank dialog that sends the driver back to
-                // Main.
+                // An empty Message is left when an exception was already shown, so no second
+                // dialog follows it.
                 if (Message == "Job_Done")
                 {
                     RunOnUiThread(() =>
@@ -392,7 +391,7 @@ namespace VelveVan
                         }
                     });
                 }
-                else
+                else if (Message != "")
                 {
                     RunOnUiThread(() =>
                     {
@@ -424,14 +423,14 @@ namespace VelveVan
         {
             if (SourceLat != 0 && SourceLon != 0)
             {
-                LoadMap("google.navigation:q=" + SourceLat + "," + SourceLon);
+                LoadMap("google.navigation:q=" + SourceLat.ToString(CultureInfo.InvariantCulture) + "," + SourceLon.ToString(CultureInfo.InvariantCulture));
             }
         }
         private void BtnDestinMap_Click(object sender, EventArgs e)
         {
             if (DestinLat != 0 && DestinLon != 0)
             {
-                LoadMap("google.navigation:q=" + DestinLat + "," + DestinLon);
+                LoadMap("google.navigation:q=" + DestinLat.ToString(CultureInfo.InvariantCulture) + "," + DestinLon.ToString(CultureInfo.InvariantCulture));
             }
         }
         private void BtnJobAccept_Click(object sender, EventArgs e)
@@ -453,7 +452,8 @@ namespace VelveVan
         {
             // Unlike the single-point buttons, this does not check for zero coordinates, so an
             // unknown point is sent as 0,0.
-            LoadMap("http://maps.google.com/maps?saddr=" + SourceLat + "," + SourceLon + "&daddr=" + DestinLat + "," + DestinLon );
+            LoadMap("http://maps.google.com/maps?saddr=" + SourceLat.ToString(CultureInfo.InvariantCulture) + "," + SourceLon.ToString(CultureInfo.InvariantCulture) +
+                    "&daddr=" + DestinLat.ToString(CultureInfo.InvariantCulture) + "," + DestinLon.ToString(CultureInfo.InvariantCulture));
         }
         private void BtnJobPicked_Click(object sender, EventArgs e)
         {

@@ -293,7 +293,7 @@ namespace VelveVan
                 }
                 else if (JsonData.IndexOf("JSON Error", StringComparison.Ordinal) >= 0)
                 {
-                    MsgResult = "Unable To Login - " + JsonData.Substring(JsonData.IndexOf("JSON Error - ", StringComparison.Ordinal) + 1);
+                    MsgResult = "Unable To Login - " + JsonData.Substring(JsonData.IndexOf("JSON Error - ", StringComparison.Ordinal) + "JSON Error - ".Length);
                 }
                 else
                 {
@@ -371,7 +371,7 @@ namespace VelveVan
                         StartActivity(typeof(Main));
                     });
                 }
-                else
+                else if (MsgResult != "")
                 {
                     RunOnUiThread(() =>
                     {

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Mono.Data.Sqlite;
 using StandIn;
@@ -43,6 +45,7 @@ namespace VelveVan.Tests
         {
             Phone?.Quit();
             Server.Stop();
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
         private string Start()
@@ -172,6 +175,16 @@ namespace VelveVan.Tests
             Assert.Contains("txtAnotherDriver TextView \"This Job Is Taken By Another Driver\" gone", Screen);
             Assert.Contains("btnJobAccept Button \"Accept\" bg=button_blue", Screen);
             Assert.Contains("btnJobPicked Button \"Picked\" disabled bg=button_silver", Screen);
+
+            // A Distance Matrix element without a distance (no route) leaves the miles empty //
+            HttpListener Unroutable = new HttpListener();
+            Unroutable.Prefixes.Add(ServerUrl + "unroutable/");
+            Unroutable.Start();
+            new Thread(() => { try { while (true) Unroutable.GetContext().Response.Close(Encoding.UTF8.GetBytes("{\"rows\": [{\"elements\": [{\"status\": \"ZERO_RESULTS\"}]}], \"status\": \"OK\"}"), false); } catch { } }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("VELVEVAN_MAPS", ServerUrl + "unroutable/");
+            Start();
+            Assert.Contains("txtSourceMile TextView \"\"", Run("item 0"));
+            Unroutable.Close();
         }
 
         [Fact]
@@ -230,6 +243,12 @@ namespace VelveVan.Tests
             Run("item 0");
             Assert.Contains("device: open android.intent.action.VIEW google.navigation:q=51.5014,-0.1419 com.google.android.apps.maps/com.google.android.maps.MapsActivity", Run("tap btnSourceMap"));
             Assert.Contains("google.navigation:q=51.5154,-0.141 ", Run("tap btnDestinMap"));
+            Assert.Contains("http://maps.google.com/maps?saddr=51.5014,-0.1419&daddr=51.5154,-0.141 ", Run("tap btnJobDirection"));
+
+            // A comma-decimal locale still sends and opens the points with dots //
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            Start();
+            Assert.Matches("txtSourceMile TextView \"0\\.[0-9] mi\"", Run("item 0"));
             Assert.Contains("http://maps.google.com/maps?saddr=51.5014,-0.1419&daddr=51.5154,-0.141 ", Run("tap btnJobDirection"));
         }
 
