@@ -48,7 +48,6 @@ namespace VelveVan
         private DecimalFormat DecFormat = new DecimalFormat("#0.00");
 
         private double SourceLat, SourceLon, DestinLat, DestinLon;
-        private WebClient webclient;
         /// <summary>
         /// The first placeholder is the origin and the second is the destination, each as
         /// "lat,lon". Units are imperial, so the distance text is given in miles.
