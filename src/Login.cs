@@ -87,15 +87,15 @@ namespace VelveVan
                 MainLayout = FindViewById<LinearLayout>(Resource.Id.MainLayout);
 
                 // Get our button from the layout resource, and attach an event to it
-                TxtUserName = (EditText)FindViewById<EditText>(Resource.Id.TxtNumber);
-                TxtPassword = (EditText)FindViewById<EditText>(Resource.Id.TxtPIN);
-                BtnLogin = (Button)FindViewById<Button>(Resource.Id.BtnLogin);
+                TxtUserName = FindViewById<EditText>(Resource.Id.TxtNumber);
+                TxtPassword = FindViewById<EditText>(Resource.Id.TxtPIN);
+                BtnLogin = FindViewById<Button>(Resource.Id.BtnLogin);
                 BtnLogin.Click += BtnLogin_Click;
 
-                BtnForgot = (TextView)FindViewById<TextView>(Resource.Id.BtnForgot);
+                BtnForgot = FindViewById<TextView>(Resource.Id.BtnForgot);
                 BtnForgot.Click += BtnForgot_Click;
 
-                BtnCreate = (TextView)FindViewById<TextView>(Resource.Id.BtnCreate);
+                BtnCreate = FindViewById<TextView>(Resource.Id.BtnCreate);
                 BtnCreate.Click += BtnCreate_Click;
                 MainLayout.Visibility = ViewStates.Visible;
             }
