@@ -127,9 +127,7 @@ namespace VelveVan
                     TxtDestinAddress.Text = SQLReader.GetString(8);
                     TxtDestinPhone.Text = SQLReader.GetString(7);
                     TxtInstruction.Text = SQLReader.GetString(17);
-                    DateTime JobDate1 = SQLReader.GetDateTime(18);
-                    string strJobDate = JobDate1.ToString("dd-MMM-yyyy hh:mm tt");
-                    TxtDateTime.Text = strJobDate;
+                    TxtDateTime.Text = SQLReader.GetDateTime(18).ToString("dd-MMM-yyyy hh:mm tt");
 
                     SourceLat = SQLReader.GetDouble(9);
                     SourceLon = SQLReader.GetDouble(10);
