@@ -432,15 +432,13 @@ namespace VelveVan
         }
         private void BtnJobAccept_Click(object sender, EventArgs e)
         {
-            string Message = "";
-
             // The dialog cannot be cancelled, which blocks repeated taps until UpdateJob finishes
             // on the worker thread.
             ProgBar = Android.App.ProgressDialog.Show(this, "", "Processing Request Please Wait", true, false);
             ProgBar.SetProgressStyle(ProgressDialogStyle.Spinner);
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
-                Message = UpdateJob("Accept");
+                UpdateJob("Accept");
                 RunOnUiThread(() => { ProgBar.Dismiss(); });
             })).Start();
 
@@ -454,26 +452,22 @@ namespace VelveVan
         }
         private void BtnJobPicked_Click(object sender, EventArgs e)
         {
-            string Message = "";
-
             ProgBar = Android.App.ProgressDialog.Show(this, "", "Processing Request Please Wait", true, false);
             ProgBar.SetProgressStyle(ProgressDialogStyle.Spinner);
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
-                Message = UpdateJob("Picked");
+                UpdateJob("Picked");
                 RunOnUiThread(() => { ProgBar.Dismiss(); });
             })).Start();
         }
 
         private void BtnJobDone_Click(object sender, EventArgs e)
         {
-            string Message = "";
-
             ProgBar = Android.App.ProgressDialog.Show(this, "", "Processing Request Please Wait", true, false);
             ProgBar.SetProgressStyle(ProgressDialogStyle.Spinner);
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
-                Message = UpdateJob("Complete");
+                UpdateJob("Complete");
                 RunOnUiThread(() => { ProgBar.Dismiss(); });
             })).Start();
         }
